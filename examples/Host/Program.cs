@@ -21,10 +21,10 @@ namespace Host
         /// <summary>
         /// Starts the reader as a host does; its polling thread keeps the program running.
         /// </summary>
-        public static void Main(string[] args)
+        public static void Main()
         {
             ICardReader reader = new Reader204();
-            reader.Init(args.Length > 0 ? args[0] : "COM1", Marshal.GetFunctionPointerForDelegate(handler));
+            reader.Init("COM1", Marshal.GetFunctionPointerForDelegate(handler));
         }
     }
 }

@@ -37,6 +37,11 @@ namespace Stubs
 
         private const int O_RDWR_NOCTTY = 0x102;
 
+        /// <summary>
+        /// A sector trailer as a card leaves the factory: key A, access bits, key B.
+        /// </summary>
+        private static readonly byte[] FactoryTrailer = { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x07, 0x80, 0x69, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF };
+
         private readonly FileStream master;
         private readonly int slave;
         private readonly string registryFolder;
@@ -129,7 +134,7 @@ namespace Stubs
                 {
                     blocks[i] = new byte[16];
                     if (i % 4 == 3)
-                        new byte[] { 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x07, 0x80, 0x69, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF }.CopyTo(blocks[i], 0);
+                        FactoryTrailer.CopyTo(blocks[i], 0);
                 }
             }
         }
