@@ -187,8 +187,9 @@ namespace CardReader
                     }
                     else
                     {
-                        // On an absent poll, the three older bits decide whether the card counts
-                        // as seen. "101" is taken as a removal and clears the history.
+                        // On an absent poll, the three older bits decide whether a card has gone.
+                        // "101" is taken as a removal, and so is any other run with a present bit
+                        // once a card has been reported. A removal clears the history.
                         if (binario.Length == 4)
                         {
                             string val = binario.Substring(0, 3);
@@ -201,7 +202,8 @@ namespace CardReader
                                 case "100":
                                 case "110":
                                 case "111":
-                                    cardDetected = true;    // Da impostare TRUE SOLO se era prima in esecuzione ed é stato rimosso
+                                    if (!string.IsNullOrEmpty(lastCardDetected))
+                                        goto case "101";
                                     break;
                                 case "101": 
                                     RaiseEvent(TYPE_CARD_EVENT.EVENT_NFC_CARD_REMOVED, string.Empty, string.Empty);

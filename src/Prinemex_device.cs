@@ -311,9 +311,9 @@ namespace CardReader
             if (this.Request(out resp, (byte)Command, Params))
             {
                 int realLength = resp.Array[resp.Offset + 1] * 256 + resp.Array[resp.Offset + 2];      // Lunghezza risposta
-                // This expression always yields 16, so a successful request always copies 16 bytes
+                // A reply with fewer than 16 data bytes is a failed read; 16 bytes are copied
                 // starting at payload offset 4.
-                realLength = Math.Min(16, Math.Max(realLength, 16));
+                realLength = Math.Min(16, realLength);
                 if (realLength == 16)
                 {
                     System.Buffer.BlockCopy(resp.Array, resp.Offset + 4, blockData, offset, realLength);

@@ -74,7 +74,17 @@ namespace CardReader.Tests
                 SetCardAfterPoll(present.Item3 + 1, null);
                 SetCardAfterPoll(present.Item3 + 2, "04A1B2C3");
                 SetCardAfterPoll(present.Item3 + 3, null);
-                NextEvent(TYPE_CARD_EVENT.EVENT_NFC_CARD_REMOVED);
+                int removed = NextEvent(TYPE_CARD_EVENT.EVENT_NFC_CARD_REMOVED).Item3;
+
+                // A card read for one poll only is not reported; one held for four polls is
+                // reported, and taking it away is a removal.
+                SetCardAfterPoll(removed, "04A1B2C3");
+                SetCardAfterPoll(removed + 1, null);
+                SetCardAfterPoll(removed + 4, "04A1B2C3");
+                Assert.Equal(removed + 7, NextEvent(TYPE_CARD_EVENT.EVENT_NFC_CARD_INSERTED).Item3);
+                NextEvent(TYPE_CARD_EVENT.EVENT_NFC_CARD_PRESENT);
+                SetCardAfterPoll(removed + 11, null);
+                Assert.Equal(removed + 12, NextEvent(TYPE_CARD_EVENT.EVENT_NFC_CARD_REMOVED).Item3);
             }
         }
 
