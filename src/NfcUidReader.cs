@@ -77,7 +77,7 @@ namespace CardReader
         private void MainLoop()
         {
             int waitTime = 1000;
-            bool aux = true;
+            bool firstPass = true;
 
             while (true)
             {
@@ -85,8 +85,8 @@ namespace CardReader
                 {
                     // The first pass skips the disconnect event, so a disconnect is reported only
                     // after a previous attempt has ended.
-                    if (aux)
-                        aux = false;
+                    if (firstPass)
+                        firstPass = false;
                     else
                         RaiseEvent(TYPE_CARD_EVENT.EVENT_CARD_READER_DISCONNECTED, string.Empty, string.Empty);
                     // The first wait is 1 s, later waits are 5 s, and after an exception the wait

@@ -120,10 +120,10 @@ namespace CardReader
                             // Abbiamo letto il messaggio e conosciamo la lunghezza
                             if (totalRead >= 5)
                             {
-                                int messageLenth = data[offset + 1] * 256 + data[offset + 2];
-                                if (totalRead >= 5 + messageLenth)
+                                int messageLength = data[offset + 1] * 256 + data[offset + 2];
+                                if (totalRead >= 5 + messageLength)
                                 {
-                                    return 5 + messageLenth;
+                                    return 5 + messageLength;
                                 }
                             }
                             // Da quel momento fai al più presto

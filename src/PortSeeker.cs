@@ -13,9 +13,9 @@ namespace CardReader
         /// </summary>
         private bool SeekValue(RegistryKey regKey, string VID, string PID, string ValueName, string[] validNames, List<string>  outValues)
         {
-            string[] subKeyNames = regKey.GetValueNames();
+            string[] valueNames = regKey.GetValueNames();
 
-            foreach (string currValueName in subKeyNames)
+            foreach (string currValueName in valueNames)
             {
                 if (currValueName != ValueName)
                     continue;

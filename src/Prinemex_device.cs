@@ -12,7 +12,7 @@ namespace CardReader
         /// </summary>
         public enum NFC_BAUDRATE : byte
         {
-            Baud115200 = 0,
+            BAUDRATE_115200 = 0,
             BAUDRATE__57600 = 1,
             BAUDRATE__38400 = 2,
             BAUDRATE__19200 = 3,
@@ -194,14 +194,14 @@ namespace CardReader
                 case 0xF0:  // NAK
                     if (debug)
                     {
-                        int colour = resp.Array[resp.Offset + 4];
-                        string hexcolor = "0x" + colour.ToString("X2");
-                        Console.Write("NAK (" + hexcolor + ")");
+                        int errorCode = resp.Array[resp.Offset + 4];
+                        string hexCode = "0x" + errorCode.ToString("X2");
+                        Console.Write("NAK (" + hexCode + ")");
 
                         string[] lines = this.errorDescription.Split(new string[] { System.Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
                         for (int i = 0; i < lines.Length; i++)
                         {
-                            if (lines[i].StartsWith(hexcolor))
+                            if (lines[i].StartsWith(hexCode))
                             {
                                 Console.Write(" => ");
                                 Console.Write(lines[i]);
@@ -232,19 +232,19 @@ namespace CardReader
                 device = new PRINEMEX_Device(port);
 
                 port.SetSpeed(115200);
-                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.Baud115200))
+                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.BAUDRATE_115200))
                     return true;
                 port.SetSpeed(57600);
-                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.Baud115200))
+                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.BAUDRATE_115200))
                     return true;
                 port.SetSpeed(38400);
-                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.Baud115200))
+                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.BAUDRATE_115200))
                     return true;
                 port.SetSpeed(19200);
-                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.Baud115200))
+                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.BAUDRATE_115200))
                     return true;
                 port.SetSpeed(9600);
-                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.Baud115200))
+                if (device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.BAUDRATE_115200))
                     return true;
             }
             catch

@@ -62,7 +62,7 @@ namespace CardReader.Tests
         public void RequestIsFramedWithXorAndTrueOnlyForTheAckOfItsCommand()
         {
             port.Replies.Enqueue(Frame(0x01));
-            Assert.True(device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.Baud115200));
+            Assert.True(device.SetSpeed(PRINEMEX_Device.NFC_BAUDRATE.BAUDRATE_115200));
             Assert.Equal(new byte[] { 0x50, 0x00, 0x01, 0x01, 0x00, 0x50 }, port.Written[0]);
 
             Assert.False(device.Request(0x01, 0x00));
