@@ -150,7 +150,7 @@ namespace CardReader
         {
             bool debug = false;
             // Costruisce 
-            ArraySegment<byte> send = Build((int)Command, Data);
+            ArraySegment<byte> send = Build(Command, Data);
             if (debug)
             {
                 string debugstr = BitConverter.ToString(send.Array, send.Offset, send.Count);
@@ -303,12 +303,12 @@ namespace CardReader
 
         public bool ReadBlock(int blockNumber, byte[] blockData, int offset)
         {
-            int Command = 0x17;
+            byte Command = 0x17;
             ArraySegment<byte> resp;
             byte[] Params = new byte[1];
             Params[0] = (byte)blockNumber;    // blocco da leggere
 
-            if (this.Request(out resp, (byte)Command, Params))
+            if (this.Request(out resp, Command, Params))
             {
                 int realLength = resp.Array[resp.Offset + 1] * 256 + resp.Array[resp.Offset + 2];      // Lunghezza risposta
                 // A reply with fewer than 16 data bytes is a failed read; 16 bytes are copied
@@ -363,7 +363,7 @@ namespace CardReader
             ATQA = (ushort)(buffer[index + 5] * 256 + buffer[index + 4]);
             SAK = buffer[index + 6];
 
-            int len = (int)buffer[index + 7];
+            int len = buffer[index + 7];
             UID = new byte[len];
 
             System.Buffer.BlockCopy(buffer, index + 8, UID, 0, len);
@@ -405,23 +405,22 @@ namespace CardReader
         /// </summary>
         public bool SetUID(byte[] uid)
         {
-            int Command = 0xC5;
+            byte Command = 0xC5;
             ArraySegment<byte> resp;
             byte[] Params = new byte[4];
-            Params[1] = (byte)0x51;
+            Params[1] = 0x51;
             Params[3] = 0x02;
-            if (!this.Request(out resp, (byte)Command, Params))
+            if (!this.Request(out resp, Command, Params))
             {
                 return false;
             }
 
-            Command = 0xC5;
             Params = new byte[5];
             Params[1] = 0x79;
             Params[2] = uid[0];
             Params[3] = uid[1];
             Params[4] = uid[2];
-            if (!this.Request(out resp, (byte)Command, Params))
+            if (!this.Request(out resp, Command, Params))
             {
                 return false;
             }
@@ -434,12 +433,12 @@ namespace CardReader
         /// </summary>
         public bool IsTagPresent()
         {
-            int Command = 0x22;
+            byte Command = 0x22;
             ArraySegment<byte> resp;
             byte[] Params = new byte[2];
             Params[0] = 0x10;
             Params[1] = 0x26;     // 2 Byte ATQA
-            if (!this.Request(out resp, (byte)Command, Params))
+            if (!this.Request(out resp, Command, Params))
             {
                 mLastTagPresent = NoTagPresent;
                 return false;
